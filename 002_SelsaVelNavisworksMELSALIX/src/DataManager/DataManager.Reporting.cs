@@ -40,7 +40,7 @@ namespace SelsaVel.Navisworks.MELSALIX.DataManager
             SaveFileDialog dlg=new SaveFileDialog{Title="Guardar reporte profesional",Filter="Dashboard HTML (*.html)|*.html",FileName="SC_DataManager_"+DateTime.Now.ToString("yyyyMMdd_HHmm")+".html"};
             if(dlg.ShowDialog()!=true)return;Create(dlg.FileName,document.Title,rows,custom,hidden);MessageBox.Show("Reporte profesional generado correctamente:\n"+dlg.FileName,"SC Reporter");
         }
-        private static void Create(string file,string title,List<Dictionary<string,string>> rows,List<string> custom,HashSet<string> hidden)
+        internal static void Create(string file,string title,List<Dictionary<string,string>> rows,List<string> custom,HashSet<string> hidden)
         {
             List<KeyValuePair<string,string>> cols=new List<KeyValuePair<string,string>>{new KeyValuePair<string,string>("Disciplina","Discipline"),new KeyValuePair<string,string>("TAG","Tag"),new KeyValuePair<string,string>("NAME","Name"),new KeyValuePair<string,string>("Descripción","Description"),new KeyValuePair<string,string>("Tipo","Type"),new KeyValuePair<string,string>("Área","Area"),new KeyValuePair<string,string>("Sistema","SystemName"),new KeyValuePair<string,string>("Material","Material"),new KeyValuePair<string,string>("Archivo origen","SourceFile")};
             // Hidden names are compared with the Spanish display labels, not the field names, and
@@ -85,13 +85,13 @@ namespace SelsaVel.Navisworks.MELSALIX.DataManager
         /// from the title (invalid file-name characters turned into '_') plus the hash code as 8
         /// hex digits.
         /// </summary>
-        private static string DatabasePath(Document doc){if(!string.IsNullOrWhiteSpace(doc.FileName))return Path.ChangeExtension(Path.GetFullPath(doc.FileName),".melsalix.db");string scb=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),"SelsaVel","Navisworks","SCDataManager","Temporales");Directory.CreateDirectory(scb);return Path.Combine(scb,(string.IsNullOrWhiteSpace(doc.Title)?"SinGuardar":new string(doc.Title.Select(ch=>Path.GetInvalidFileNameChars().Contains(ch)?'_':ch).ToArray()))+"_"+doc.GetHashCode().ToString("X8")+".melsalix.db");}
+        internal static string DatabasePath(Document doc){if(!string.IsNullOrWhiteSpace(doc.FileName))return Path.ChangeExtension(Path.GetFullPath(doc.FileName),".melsalix.db");string scb=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),"SelsaVel","Navisworks","SCDataManager","Temporales");Directory.CreateDirectory(scb);return Path.Combine(scb,(string.IsNullOrWhiteSpace(doc.Title)?"SinGuardar":new string(doc.Title.Select(ch=>Path.GetInvalidFileNameChars().Contains(ch)?'_':ch).ToArray()))+"_"+doc.GetHashCode().ToString("X8")+".melsalix.db");}
         /// <summary>
         /// Saved documents are keyed by a 32-bit FNV-1a hash of the uppercased full path. Unsaved
         /// documents use the title plus the hash code. unchecked lets the multiply wrap. The id is
         /// derived, not stored, so renaming or moving the project file gives a new id and earlier
         /// rows stop matching.
         /// </summary>
-        private static string ProjectId(Document doc){string raw=string.IsNullOrWhiteSpace(doc.FileName)?doc.Title+"|"+doc.GetHashCode().ToString():Path.GetFullPath(doc.FileName).ToUpperInvariant();unchecked{uint h=2166136261;foreach(char c in raw??""){h^=c;h*=16777619;}return h.ToString("X8");}}
+        internal static string ProjectId(Document doc){string raw=string.IsNullOrWhiteSpace(doc.FileName)?doc.Title+"|"+doc.GetHashCode().ToString():Path.GetFullPath(doc.FileName).ToUpperInvariant();unchecked{uint h=2166136261;foreach(char c in raw??""){h^=c;h*=16777619;}return h.ToString("X8");}}
     }
 }

@@ -137,6 +137,56 @@ CREATE INDEX IF NOT EXISTS IX_Links_Project_Element ON Links(ProjectId,ElementId
         }
 
         /// <summary>
+        /// Runs one statement with its values bound as parameters (?1, ?2, ...), so no value is
+        /// written into the SQL text. Null binds as NULL.
+        /// </summary>
+        internal void Execute(string sql, params string[] values)
+        {
+            Query(sql, values);
+        }
+
+        /// <summary>
+        /// Runs one statement with bound parameters and collects its rows the same way as
+        /// Query(sql): column name to text, NULL as "".
+        /// </summary>
+        internal List<Dictionary<string, string>> Query(string sql, params string[] values)
+        {
+            List<Dictionary<string, string>> rows = new List<Dictionary<string, string>>();
+            nint text = Utf8(sql), statement = IntPtr.Zero, tail;
+            List<nint> buffers = new List<nint>();
+            try
+            {
+                if (sqlite3_prepare_v2(database, text, -1, out statement, out tail) != 0) throw new InvalidOperationException("SQLite: " + Error());
+                for (int index = 0; index < values.Length; index++)
+                {
+                    int bound;
+                    if (values[index] == null) bound = sqlite3_bind_null(statement, index + 1);
+                    else { nint value = Utf8(values[index]); buffers.Add(value); bound = sqlite3_bind_text(statement, index + 1, value, -1, IntPtr.Zero); }
+                    if (bound != 0) throw new InvalidOperationException("SQLite: " + Error());
+                }
+                int result;
+                // 100 is SQLITE_ROW and 101 SQLITE_DONE; any other code is an error.
+                while ((result = sqlite3_step(statement)) == 100)
+                {
+                    Dictionary<string, string> row = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                    int count = sqlite3_column_count(statement);
+                    for (int column = 0; column < count; column++) row[FromUtf8(sqlite3_column_name(statement, column))] = FromUtf8(sqlite3_column_text(statement, column));
+                    rows.Add(row);
+                }
+                if (result != 101) throw new InvalidOperationException("SQLite: " + Error());
+            }
+            finally
+            {
+                if (statement != IntPtr.Zero) sqlite3_finalize(statement);
+                Marshal.FreeHGlobal(text);
+                // The buffers are bound as static (destructor 0), so they are freed only after
+                // the statement is finalized.
+                foreach (nint buffer in buffers) Marshal.FreeHGlobal(buffer);
+            }
+            return rows;
+        }
+
+        /// <summary>
         /// Builds a quoted SQL literal by doubling single quotes. For example, O'Brien becomes
         /// 'O''Brien'. Null becomes ''.
         /// </summary>
@@ -188,5 +238,21 @@ CREATE INDEX IF NOT EXISTS IX_Links_Project_Element ON Links(ProjectId,ElementId
         private static extern nint sqlite3_errmsg(nint db);
         [DllImport("winsqlite3.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern void sqlite3_free(nint value);
+        [DllImport("winsqlite3.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int sqlite3_prepare_v2(nint db, nint sql, int length, out nint statement, out nint tail);
+        [DllImport("winsqlite3.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int sqlite3_bind_text(nint statement, int index, nint value, int length, nint destructor);
+        [DllImport("winsqlite3.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int sqlite3_bind_null(nint statement, int index);
+        [DllImport("winsqlite3.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int sqlite3_step(nint statement);
+        [DllImport("winsqlite3.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int sqlite3_column_count(nint statement);
+        [DllImport("winsqlite3.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern nint sqlite3_column_name(nint statement, int column);
+        [DllImport("winsqlite3.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern nint sqlite3_column_text(nint statement, int column);
+        [DllImport("winsqlite3.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int sqlite3_finalize(nint statement);
     }
 }
