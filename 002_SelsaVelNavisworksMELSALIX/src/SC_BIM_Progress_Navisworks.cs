@@ -15,6 +15,24 @@ using Color = System.Drawing.Color;
 
 namespace SelsaVel.Navisworks.MELSALIX
 {
+    /// <summary>
+    /// Opens the progress window for the discipline named by the first parameter, Equipos when
+    /// there is none or it names none. The licence check comes first, as for the ribbon commands.
+    /// </summary>
+    [Plugin("SelsaVel.MELSALIX.Progress", "SAL", DisplayName = "PrisaVia-X BIM · Avance")]
+    [AddInPlugin(AddInLocation.AddIn)]
+    public sealed class ModulePlugin : AddInPlugin
+    {
+        public override int Execute(params string[] parameters)
+        {
+            if (!ReviewsDemoLicense.EnsureActive()) return 0;
+            Discipline d;
+            if (parameters == null || parameters.Length == 0 || !Enum.TryParse(parameters[0], true, out d) || !Enum.IsDefined(typeof(Discipline), d)) d = Discipline.Equipos;
+            using (ModuleForm f = new ModuleForm(d)) f.ShowDialog();
+            return 0;
+        }
+    }
+
     internal sealed class ModuleForm : Form
     {
         private readonly Discipline discipline;

@@ -6,6 +6,7 @@ namespace SelsaVel.Navisworks.MELSALIX {
 /// Keeps the active document's selection in sync: each time it changes, stored progress and review
 /// data are written back onto the selected items.
 /// </summary>
+[Autodesk.Navisworks.Api.Plugins.Plugin("SelsaVel.MELSALIX.SelectionWatcher","SAL",DisplayName="PrisaVia-X BIM · Selección")]
 public sealed class SelectionWatcher : EventWatcherPlugin { Document document; bool updating;
  public override void OnLoaded(){ Autodesk.Navisworks.Api.Application.ActiveDocumentChanged += Changed; Attach(); }
  public override void OnUnloading(){ Autodesk.Navisworks.Api.Application.ActiveDocumentChanged -= Changed; if(document!=null)document.CurrentSelection.Changed-=SelectionChanged; }
