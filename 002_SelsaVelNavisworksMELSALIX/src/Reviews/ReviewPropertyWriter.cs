@@ -12,7 +12,8 @@ namespace SelsaVel.Navisworks.MELSALIX.Reviews
    var list=all.Where(r=>r.Elements.Any(e=>ids.Contains(e.Id))).OrderByDescending(r=>r.Created).ToList();if(list.Count==0)return false;
    var state=ComApiBridge.State;var node=(InwGUIPropertyNode2)state.GetGUIPropertyNode(ComApiBridge.ToInwOaPath(selected),true);
    // An existing tab with this class name is removed, and its position is kept for the rewrite.
-   int index=0;foreach(InwGUIAttribute attribute in node.GUIAttributes()){var a=attribute as InwGUIAttribute2;if(a!=null&&a.UserDefined&&string.Equals(a.ClassUserName,"INteghra-X Reviews",StringComparison.OrdinalIgnoreCase)){node.RemoveUserDefined(index);break;}index++;}
+   // Only user-defined tabs advance the index, as the Remove/SetUserDefined index counts them.
+   int index=0;foreach(InwGUIAttribute attribute in node.GUIAttributes()){var a=attribute as InwGUIAttribute2;if(a!=null&&a.UserDefined){if(string.Equals(a.ClassUserName,"INteghra-X Reviews",StringComparison.OrdinalIgnoreCase)){node.RemoveUserDefined(index);break;}index++;}}
    var r=list[0];var vec=(InwOaPropertyVec)state.ObjectFactory(nwEObjectType.eObjectType_nwOaPropertyVec,null,null);
    // Open counts every review that is neither "Cerrada" nor "Cancelada".
    Add(state,vec,"Cantidad de revisiones","Count",list.Count);Add(state,vec,"Revisiones abiertas","Open",list.Count(x=>x.State!="Cerrada"&&x.State!="Cancelada"));
