@@ -50,8 +50,10 @@ namespace SelsaVel.Navisworks.MELSALIX.Tests
                     notes.Text = "Nivelada"; f.Controls.OfType<Button>().Single(b => b.Text == "Guardar").PerformClick();
                 });
             }
+            Assert.Contains("avance=\"50\"", File.ReadAllText(Path.ChangeExtension(doc.FileName, ".scnavis")));
             Assert.Equal("Nivelada", ProgressStore.Load(Discipline.Equipos, true).Values.Single().Notes);
             Assert.Equal("50 %", Host.Tab(Host.Item(doc, "P-102"), "Equipment Progress", "Porcentaje de avance"));
+            Assert.Equal(215 / 255.0, Host.Item(doc, "P-102").PermanentColor.G, 3);
         }
 
         [Fact]
