@@ -104,13 +104,16 @@ namespace SelsaVel.Navisworks.MELSALIX.Tests
         }
 
         [Fact]
-        public void DashboardHoldsTheRecordsAndTheSavedColours()
+        public void ConfiguredColoursAreSavedPerDisciplineAndShownInTheDashboard()
         {
             var doc = Host.Open();
             Assign(doc, Discipline.Civil, 30, "Vaciado", "P-102");
-            var colors = ProgressStore.LoadColors(Discipline.Civil);
-            colors[30] = System.Drawing.Color.FromArgb(1, 2, 3);
-            ProgressStore.SaveColors(Discipline.Civil, colors);
+            Host.Answer(() => ModuleActions.ConfigureColors(Discipline.Civil), f =>
+            {
+                var form = f as ColorsForm;
+                if (form == null) { f.Close(); return; }
+                form.Colors[30] = System.Drawing.Color.FromArgb(1, 2, 3); form.Controls.OfType<Button>().Single(b => b.Text == "Guardar").PerformClick();
+            });
             Assert.Equal(System.Drawing.Color.FromArgb(220, 53, 69).ToArgb(), ProgressStore.LoadColors(Discipline.Estructuras)[10].ToArgb());
             string file = Path.Combine(Path.GetDirectoryName(doc.FileName), "d.html");
             Dashboard.Create(file, Discipline.Civil, ProgressStore.Load(Discipline.Civil).Values.ToList(), ProgressStore.LoadColors(Discipline.Civil));

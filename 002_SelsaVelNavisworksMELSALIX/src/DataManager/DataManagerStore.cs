@@ -58,12 +58,12 @@ namespace SelsaVel.Navisworks.MELSALIX.DataManager
             {
                 foreach (ModelItem item in items)
                 {
-                    string id = ModelData.Id(item), name = ModelData.First(item, "NAME", "Name");
-                    if (string.IsNullOrWhiteSpace(name)) name = item.DisplayName ?? "";
+                    Reviews.ReviewElement e = Reviews.ReviewCreationService.Element(item);
+                    string id = e.Id, area, system, material;
+                    e.Properties.TryGetValue("AREA", out area); e.Properties.TryGetValue("SYSTEM", out system); e.Properties.TryGetValue("MATERIAL", out material);
                     db.Execute("INSERT INTO Elements(ProjectId,ElementId,Discipline,Tag,Name,Description,Type,Area,SystemName,Material,SourceFile,ModelPath,UpdatedUtc) VALUES(?1,?2,'',?3,?4,?5,?6,?7,?8,?9,?10,?11,?12) " +
                         "ON CONFLICT(ProjectId,ElementId) DO UPDATE SET Tag=excluded.Tag,Name=excluded.Name,Description=CASE WHEN excluded.Description<>'' THEN excluded.Description ELSE Elements.Description END,Type=excluded.Type,Area=excluded.Area,SystemName=excluded.SystemName,Material=excluded.Material,SourceFile=excluded.SourceFile,ModelPath=excluded.ModelPath,UpdatedUtc=excluded.UpdatedUtc;",
-                        projectId, id, ModelData.First(item, "TAG", "Tag"), name, ModelData.First(item, "DESC", "Description"), ModelData.First(item, "TYPE", "Type"),
-                        ModelData.Property(item, "AREA"), ModelData.Property(item, "SYSTEM"), ModelData.Property(item, "MATERIAL"), ModelData.First(item, "Source File", "File Name"), ModelData.PathOf(item), Now());
+                        projectId, id, e.Tag, e.Name, e.Description, e.Type, area ?? "", system ?? "", material ?? "", e.SourceFile, e.ModelPath, Now());
                     foreach (PropertyCategory category in item.PropertyCategories)
                         foreach (DataProperty property in category.Properties)
                         {

@@ -84,7 +84,7 @@ namespace SelsaVel.Navisworks.MELSALIX.Reviews
             return review;
         }
 
-        private static ReviewElement Element(ModelItem item)
+        internal static ReviewElement Element(ModelItem item)
         {
             // An empty InstanceGuid is stored as "" rather than the zero GUID text.
             var element = new ReviewElement
