@@ -40,9 +40,14 @@ namespace SelsaVel.Navisworks.MELSALIX.DataManager
             SaveFileDialog dlg=new SaveFileDialog{Title="Guardar reporte profesional",Filter="Dashboard HTML (*.html)|*.html",FileName="SC_DataManager_"+DateTime.Now.ToString("yyyyMMdd_HHmm")+".html"};
             if(dlg.ShowDialog()!=true)return;Create(dlg.FileName,document.Title,rows,custom,hidden);MessageBox.Show("Reporte profesional generado correctamente:\n"+dlg.FileName,"SC Reporter");
         }
+        /// <summary>
+        /// The base columns by their Spanish labels, which HiddenColumns holds, with the Elements
+        /// field behind each. The Data Manager window shows the same columns.
+        /// </summary>
+        internal static readonly KeyValuePair<string,string>[] BaseColumns={new KeyValuePair<string,string>("Disciplina","Discipline"),new KeyValuePair<string,string>("TAG","Tag"),new KeyValuePair<string,string>("NAME","Name"),new KeyValuePair<string,string>("Descripción","Description"),new KeyValuePair<string,string>("Tipo","Type"),new KeyValuePair<string,string>("Área","Area"),new KeyValuePair<string,string>("Sistema","SystemName"),new KeyValuePair<string,string>("Material","Material"),new KeyValuePair<string,string>("Archivo origen","SourceFile")};
         internal static void Create(string file,string title,List<Dictionary<string,string>> rows,List<string> custom,HashSet<string> hidden)
         {
-            List<KeyValuePair<string,string>> cols=new List<KeyValuePair<string,string>>{new KeyValuePair<string,string>("Disciplina","Discipline"),new KeyValuePair<string,string>("TAG","Tag"),new KeyValuePair<string,string>("NAME","Name"),new KeyValuePair<string,string>("Descripción","Description"),new KeyValuePair<string,string>("Tipo","Type"),new KeyValuePair<string,string>("Área","Area"),new KeyValuePair<string,string>("Sistema","SystemName"),new KeyValuePair<string,string>("Material","Material"),new KeyValuePair<string,string>("Archivo origen","SourceFile")};
+            List<KeyValuePair<string,string>> cols=BaseColumns.ToList();
             // Hidden names are compared with the Spanish display labels, not the field names, and
             // only base columns are filtered. Custom columns are appended after them in
             // DisplayOrder.

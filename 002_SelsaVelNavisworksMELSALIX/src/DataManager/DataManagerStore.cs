@@ -15,17 +15,6 @@ namespace SelsaVel.Navisworks.MELSALIX.DataManager
     internal static class DataManagerStore
     {
         /// <summary>
-        /// The base columns by the Spanish labels that HiddenColumns holds and DataManagerReport
-        /// compares, with the Elements field behind each.
-        /// </summary>
-        internal static readonly KeyValuePair<string, string>[] BaseColumns =
-        {
-            new KeyValuePair<string, string>("Disciplina", "Discipline"), new KeyValuePair<string, string>("TAG", "Tag"), new KeyValuePair<string, string>("NAME", "Name"),
-            new KeyValuePair<string, string>("Descripción", "Description"), new KeyValuePair<string, string>("Tipo", "Type"), new KeyValuePair<string, string>("Área", "Area"),
-            new KeyValuePair<string, string>("Sistema", "SystemName"), new KeyValuePair<string, string>("Material", "Material"), new KeyValuePair<string, string>("Archivo origen", "SourceFile")
-        };
-
-        /// <summary>
         /// Opens the database, creates its tables and records the project in Projects.
         /// </summary>
         internal static SQLiteDatabase Open(Document doc, out string projectId)
@@ -84,12 +73,8 @@ namespace SelsaVel.Navisworks.MELSALIX.DataManager
         internal static List<string> CustomColumns(Document doc)
         {
             string projectId;
-            using (SQLiteDatabase db = Open(doc, out projectId)) return Columns(db, projectId);
-        }
-
-        private static List<string> Columns(SQLiteDatabase db, string projectId)
-        {
-            return db.Query("SELECT ColumnName FROM CustomColumns WHERE ProjectId=?1 ORDER BY DisplayOrder,ColumnName;", projectId).Select(x => x["ColumnName"]).ToList();
+            using (SQLiteDatabase db = Open(doc, out projectId))
+                return db.Query("SELECT ColumnName FROM CustomColumns WHERE ProjectId=?1 ORDER BY DisplayOrder,ColumnName;", projectId).Select(x => x["ColumnName"]).ToList();
         }
 
         /// <summary>

@@ -27,7 +27,7 @@ namespace SelsaVel.Navisworks.MELSALIX.DataManager
             document = Autodesk.Navisworks.Api.Application.ActiveDocument;
             InitializeComponent();
             ShowActivated = true;
-            BaseColumnBox.ItemsSource = DataManagerStore.BaseColumns.Select(x => x.Key).ToList();
+            BaseColumnBox.ItemsSource = DataManagerReport.BaseColumns.Select(x => x.Key).ToList();
             BaseColumnBox.SelectedIndex = 0;
         }
 
@@ -47,11 +47,11 @@ namespace SelsaVel.Navisworks.MELSALIX.DataManager
             HashSet<string> hidden = DataManagerStore.HiddenColumns(document);
             List<string> custom = DataManagerStore.CustomColumns(document);
             ElementsGrid.Columns.Clear();
-            foreach (KeyValuePair<string, string> c in DataManagerStore.BaseColumns)
+            foreach (KeyValuePair<string, string> c in DataManagerReport.BaseColumns)
                 if (!hidden.Contains(c.Key)) ElementsGrid.Columns.Add(new DataGridTextColumn { Header = c.Key, Binding = new Binding(c.Value), IsReadOnly = true });
             foreach (string c in custom) ElementsGrid.Columns.Add(new DataGridTextColumn { Header = c, Binding = new Binding("[" + c + "]") });
             string chosen = FilterColumnBox.SelectedItem as string;
-            FilterColumnBox.ItemsSource = DataManagerStore.BaseColumns.Select(x => x.Key).Concat(custom).ToList();
+            FilterColumnBox.ItemsSource = DataManagerReport.BaseColumns.Select(x => x.Key).Concat(custom).ToList();
             if (chosen != null) FilterColumnBox.SelectedItem = chosen;
             ApplyFilter();
             LinkList.ItemsSource = DataManagerStore.Links(document);
