@@ -201,11 +201,10 @@ namespace Autodesk.Navisworks.Api
         internal abstract SavedItem Copy();
     }
 
-    public class GroupItem : SavedItem
+    public abstract class GroupItem : SavedItem
     {
         internal readonly List<SavedItem> Items = new List<SavedItem>();
         public IEnumerable<SavedItem> Children { get { return Items; } }
-        internal override SavedItem Copy() { var g = new GroupItem { DisplayName = DisplayName }; g.Items.AddRange(Items.Select(i => i.Copy())); return g; }
     }
 
     public class FolderItem : GroupItem
@@ -258,7 +257,7 @@ namespace Autodesk.Navisworks.Api.DocumentParts
     public class DocumentSavedViewpoints
     {
         readonly Document document;
-        readonly GroupItem root = new FolderItem();
+        readonly FolderItem root = new FolderItem();
         SavedViewpoint current;
         internal DocumentSavedViewpoints(Document document) { this.document = document; }
         public void AddCopy(SavedItem item) { root.Items.Add(item.Copy()); }
