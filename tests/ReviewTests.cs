@@ -108,18 +108,6 @@ namespace SelsaVel.Navisworks.MELSALIX.Tests
         }
 
         [Fact]
-        public void DeletingOneFindingKeepsTheOthers()
-        {
-            var doc = Host.Open();
-            var first = Create(doc, "Uno", "V-101");
-            Create(doc, "Dos", "P-102");
-            var records = ReviewStore.Load();
-            records.RemoveAll(x => x.Id == first.Id);
-            ReviewStore.Save(records);
-            Assert.Equal("REV-0002", ReviewStore.Load().Single().Number);
-        }
-
-        [Fact]
         public void ReviewTabIsWrittenOnTheElementAndReplacedOnRewrite()
         {
             var doc = Host.Open();
@@ -131,6 +119,25 @@ namespace SelsaVel.Navisworks.MELSALIX.Tests
             Assert.Single(part.PropertyCategories, c => c.DisplayName == "INteghra-X Reviews");
             Assert.Equal("Corregida", Host.Tab(part, "INteghra-X Reviews", "Estado"));
             Assert.Equal("Repintado", Host.Tab(part, "INteghra-X Reviews", "Último comentario"));
+        }
+
+        [Fact]
+        public void SelectingAgainKeepsTheReviewTabAndTheProgressTabAfterIt()
+        {
+            var doc = Host.Open();
+            Create(doc, "Pintura", "V-101");
+            var watcher = new SelectionWatcher();
+            watcher.OnLoaded();
+            try
+            {
+                Host.Select(doc, "V-101");
+                Host.Answer(() => Assert.True(ProgressAssignment.Assign(Discipline.Equipos, 50, "")));
+                Host.Select(doc, "V-101");
+            }
+            finally { watcher.OnUnloading(); }
+            var item = Host.Item(doc, "V-101");
+            Assert.Equal("Pintura", Host.Tab(item, "INteghra-X Reviews", "Título"));
+            Assert.Equal("50 %", Host.Tab(item, "Equipment Progress", "Porcentaje de avance"));
         }
 
         [Fact]

@@ -58,13 +58,13 @@ namespace Autodesk.Navisworks.Api.Interop.ComApi
             return item.Categories.Select(c => new InwGUIAttribute2(c.DisplayName, false)).Concat(item.UserTabs.Select(c => new InwGUIAttribute2(c.DisplayName, true))).ToList();
         }
         public void RemoveUserDefined(int index) { item.UserTabs.RemoveAt(index); }
-        /// <summary>Replaces the user-defined tab at index, or adds one when index is their count.</summary>
+        /// <summary>Puts the tab at index among the user-defined tabs; index runs up to their count.</summary>
         public void SetUserDefined(int index, string userName, string internalName, InwOaPropertyVec properties)
         {
             if (index < 0 || index > item.UserTabs.Count) throw new ArgumentOutOfRangeException("index");
             var tab = new PropertyCategory(internalName, userName);
             foreach (InwOaProperty p in properties.Properties()) tab.Add(new DataProperty(p.name, p.UserName, new VariantData(Convert.ToString(p.value, System.Globalization.CultureInfo.InvariantCulture))));
-            if (index == item.UserTabs.Count) item.UserTabs.Add(tab); else item.UserTabs[index] = tab;
+            item.UserTabs.Insert(index, tab);
         }
     }
 
