@@ -46,13 +46,15 @@ namespace SelsaVel.Navisworks.MELSALIX.Tests
         public void CsvImportFillsTheFoundElementsAndCountsTheRest()
         {
             var doc = Project();
-            string file = Write(doc, "tabla.csv", "Listado de equipos,,,\nDisciplina,TAG / NAME,Descripción,Peso (kg)\nMecánica,v-101,Separador horizontal,1200\nCivil,X-999,No existe,5\n");
-            Assert.Equal(new[] { 1, 1 }, DataManagerStore.Import(doc, file));
+            DataManagerStore.AddCustomColumn(doc, "PESO (KG)");
+            string file = Write(doc, "tabla.csv", "Listado de equipos,,,\nDisciplina,TAG / NAME,DESCRIPCIÓN,Peso (kg)\nMecánica,v-101,,1200\nMecánica,P-102,Bomba principal,300\nCivil,X-999,No existe,5\n");
+            Assert.Equal(new[] { 2, 1 }, DataManagerStore.Import(doc, file));
             var row = Row(doc, "V-101");
             Assert.Equal("Mecánica", row.Discipline);
-            Assert.Equal("Separador horizontal", row.Description);
+            Assert.Equal("Separador bifásico", row.Description);
             Assert.Equal("1200", row["Peso (kg)"]);
-            Assert.Equal(new[] { "Peso (kg)" }, DataManagerStore.CustomColumns(doc).ToArray());
+            Assert.Equal("Bomba principal", Row(doc, "P-102").Description);
+            Assert.Equal(new[] { "PESO (KG)" }, DataManagerStore.CustomColumns(doc).ToArray());
         }
 
         [Fact]

@@ -144,13 +144,19 @@ namespace SelsaVel.Navisworks.MELSALIX.DataManager
         /// </summary>
         internal static void AddCustomColumn(Document doc, string name)
         {
-            string projectId;
-            using (SQLiteDatabase db = Open(doc, out projectId)) if (EnsureColumn(db, projectId, name)) Log(db, projectId, "Agregar columna", name);
+            string projectId, column;
+            using (SQLiteDatabase db = Open(doc, out projectId)) if (EnsureColumn(db, projectId, name, out column)) Log(db, projectId, "Agregar columna", name);
         }
 
-        private static bool EnsureColumn(SQLiteDatabase db, string projectId, string name)
+        /// <summary>
+        /// A name that differs only in case from an existing custom column is that column: column
+        /// is its stored spelling. Returns true when the column was added.
+        /// </summary>
+        private static bool EnsureColumn(SQLiteDatabase db, string projectId, string name, out string column)
         {
-            if (db.Query("SELECT 1 AS Found FROM CustomColumns WHERE ProjectId=?1 AND ColumnName=?2;", projectId, name).Count > 0) return false;
+            column = db.Query("SELECT ColumnName FROM CustomColumns WHERE ProjectId=?1;", projectId).Select(x => x["ColumnName"]).FirstOrDefault(x => string.Equals(x, name, StringComparison.OrdinalIgnoreCase));
+            if (column != null) return false;
+            column = name;
             db.Execute("INSERT INTO CustomColumns(ProjectId,ColumnName,DisplayOrder) VALUES(?1,?2,(SELECT COALESCE(MAX(DisplayOrder),0)+1 FROM CustomColumns WHERE ProjectId=?1));", projectId, name);
             return true;
         }
@@ -168,7 +174,7 @@ namespace SelsaVel.Navisworks.MELSALIX.DataManager
             string projectId;
             using (SQLiteDatabase db = Open(doc, out projectId))
             {
-                EnsureColumn(db, projectId, column);
+                EnsureColumn(db, projectId, column, out column);
                 PutValue(db, projectId, elementId, column, value);
                 Log(db, projectId, "Editar valor", elementId + " · " + column + " = " + value);
             }
@@ -176,7 +182,7 @@ namespace SelsaVel.Navisworks.MELSALIX.DataManager
 
         /// <summary>
         /// Imports a spreadsheet. Each row finds its element by "TAG / NAME" (or "NAME") against
-        /// the element's Tag or Name, ignoring case; the element takes Disciplina and Descripción,
+        /// the element's Tag or Name, ignoring case; the element takes a non-blank Disciplina and Descripción,
         /// and every other header with a value becomes a custom column holding it. Returns the rows
         /// that found an element and those that did not.
         /// </summary>
@@ -197,13 +203,14 @@ namespace SelsaVel.Navisworks.MELSALIX.DataManager
                     if (element == null) { missing++; continue; }
                     found++;
                     string id = element["ElementId"], discipline, description;
-                    if (row.TryGetValue("Disciplina", out discipline)) db.Execute("UPDATE Elements SET Discipline=?3,UpdatedUtc=?4 WHERE ProjectId=?1 AND ElementId=?2;", projectId, id, discipline, Now());
-                    if (row.TryGetValue("Descripción", out description)) db.Execute("UPDATE Elements SET Description=?3,UpdatedUtc=?4 WHERE ProjectId=?1 AND ElementId=?2;", projectId, id, description, Now());
+                    if (row.TryGetValue("Disciplina", out discipline) && !string.IsNullOrWhiteSpace(discipline)) db.Execute("UPDATE Elements SET Discipline=?3,UpdatedUtc=?4 WHERE ProjectId=?1 AND ElementId=?2;", projectId, id, discipline, Now());
+                    if (row.TryGetValue("Descripción", out description) && !string.IsNullOrWhiteSpace(description)) db.Execute("UPDATE Elements SET Description=?3,UpdatedUtc=?4 WHERE ProjectId=?1 AND ElementId=?2;", projectId, id, description, Now());
                     foreach (KeyValuePair<string, string> cell in row)
                     {
-                        if (cell.Key == "TAG / NAME" || cell.Key == "NAME" || cell.Key == "Disciplina" || cell.Key == "Descripción" || string.IsNullOrWhiteSpace(cell.Value)) continue;
-                        EnsureColumn(db, projectId, cell.Key);
-                        PutValue(db, projectId, id, cell.Key, cell.Value);
+                        if (new[] { "TAG / NAME", "NAME", "Disciplina", "Descripción" }.Contains(cell.Key, StringComparer.OrdinalIgnoreCase) || string.IsNullOrWhiteSpace(cell.Value)) continue;
+                        string column;
+                        EnsureColumn(db, projectId, cell.Key, out column);
+                        PutValue(db, projectId, id, column, cell.Value);
                     }
                 }
                 Log(db, projectId, "Importar tabla", Path.GetFileName(file) + " · " + found + " encontrados, " + missing + " sin elemento");
@@ -225,7 +232,7 @@ namespace SelsaVel.Navisworks.MELSALIX.DataManager
                 string id = element != null ? element["ElementId"] : (selected == null ? null : selected.ElementId);
                 if (id == null) return null;
                 if (!string.IsNullOrWhiteSpace(sheet.Description)) db.Execute("UPDATE Elements SET Description=?3,UpdatedUtc=?4 WHERE ProjectId=?1 AND ElementId=?2;", projectId, id, sheet.Description, Now());
-                foreach (KeyValuePair<string, string> value in sheet.Values) { EnsureColumn(db, projectId, value.Key); PutValue(db, projectId, id, value.Key, value.Value); }
+                foreach (KeyValuePair<string, string> value in sheet.Values) { string column; EnsureColumn(db, projectId, value.Key, out column); PutValue(db, projectId, id, column, value.Value); }
                 Log(db, projectId, "Leer hoja de datos DWG", id + " · " + sheet.ValueCount + " valor(es)");
                 return id;
             }
@@ -337,8 +344,9 @@ namespace SelsaVel.Navisworks.MELSALIX.DataManager
             string projectId;
             using (SQLiteDatabase db = Open(doc, out projectId))
             {
-                EnsureColumn(db, projectId, "Estado");
-                foreach (DataManagerRow row in rows) { PutValue(db, projectId, row.ElementId, "Estado", status.Name); row["Estado"] = status.Name; }
+                string column;
+                EnsureColumn(db, projectId, "Estado", out column);
+                foreach (DataManagerRow row in rows) { PutValue(db, projectId, row.ElementId, column, status.Name); row["Estado"] = status.Name; }
                 Log(db, projectId, "Aplicar estado", status.Name + " · " + rows.Count + " elemento(s)");
             }
             System.Drawing.Color c = System.Drawing.ColorTranslator.FromHtml(status.ColorHex);
