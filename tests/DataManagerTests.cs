@@ -143,11 +143,11 @@ namespace SelsaVel.Navisworks.MELSALIX.Tests
             var doc = Project();
             string file = Write(doc, "plano V-101.pdf", "%PDF");
             string linkId = DataManagerStore.AddLink(doc, Row(doc, "V-101").ElementId, file);
-            var link = DataManagerStore.Links(doc).Single();
+            var link = DataManagerStore.Links(doc, DataManagerStore.LoadRows(doc)).Single();
             Assert.Equal("V-101", link.ElementName);
             Assert.Equal("plano V-101.pdf", link.Name);
             DataManagerStore.RemoveLink(doc, linkId);
-            Assert.Empty(DataManagerStore.Links(doc));
+            Assert.Empty(DataManagerStore.Links(doc, DataManagerStore.LoadRows(doc)));
         }
 
         [Fact]

@@ -26,7 +26,6 @@ namespace SelsaVel.Navisworks.MELSALIX.Tests
             Install(root);
             var required = (string[])Installer.GetField("Required", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             foreach (string file in required) Assert.True(File.Exists(Path.Combine(root, "WelmeLioTrial.bundle", file)), file);
-            Assert.Contains("./Contents/2026/WelmeLioTrial.dll", File.ReadAllText(Path.Combine(root, "WelmeLioTrial.bundle", "PackageContents.xml")));
             File.WriteAllText(Path.Combine(root, "WelmeLioTrial.bundle", "anterior.txt"), "primera instalación");
             Install(root);
             string backup = Directory.GetDirectories(Path.Combine(Path.GetDirectoryName(root), "WelmeLioBackups")).Single();

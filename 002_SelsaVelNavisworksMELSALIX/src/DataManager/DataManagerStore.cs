@@ -291,14 +291,14 @@ namespace SelsaVel.Navisworks.MELSALIX.DataManager
         }
 
         /// <summary>
-        /// The project's links; ElementName is the element's TAG, else its NAME.
+        /// The project's links; ElementName is the TagOrName of the element's row, or "" without one.
         /// </summary>
-        internal static List<DataLinkRow> Links(Document doc)
+        internal static List<DataLinkRow> Links(Document doc, IEnumerable<DataManagerRow> rows)
         {
             string projectId;
             using (SQLiteDatabase db = Open(doc, out projectId))
-                return db.Query("SELECT l.LinkId,l.ElementId,l.Name,l.FilePath,COALESCE(NULLIF(e.Tag,''),e.Name,'') AS ElementName FROM Links l LEFT JOIN Elements e ON e.ProjectId=l.ProjectId AND e.ElementId=l.ElementId WHERE l.ProjectId=?1 ORDER BY l.CreatedUtc;", projectId)
-                    .Select(x => new DataLinkRow { LinkId = x["LinkId"], ElementId = x["ElementId"], ElementName = x["ElementName"], Name = x["Name"], FilePath = x["FilePath"] }).ToList();
+                return db.Query("SELECT LinkId,ElementId,Name,FilePath FROM Links WHERE ProjectId=?1 ORDER BY CreatedUtc;", projectId)
+                    .Select(x => new DataLinkRow { LinkId = x["LinkId"], ElementId = x["ElementId"], ElementName = rows.Where(r => r.ElementId == x["ElementId"]).Select(r => r.TagOrName).FirstOrDefault() ?? "", Name = x["Name"], FilePath = x["FilePath"] }).ToList();
         }
 
         internal static void RemoveLink(Document doc, string linkId)

@@ -54,7 +54,7 @@ namespace SelsaVel.Navisworks.MELSALIX.DataManager
             FilterColumnBox.ItemsSource = DataManagerReport.BaseColumns.Select(x => x.Key).Concat(custom).ToList();
             if (chosen != null) FilterColumnBox.SelectedItem = chosen;
             ApplyFilter();
-            LinkList.ItemsSource = DataManagerStore.Links(document);
+            LinkList.ItemsSource = DataManagerStore.Links(document, rows);
             StatusList.ItemsSource = DataManagerStore.Statuses(document);
         }
 
@@ -183,8 +183,6 @@ namespace SelsaVel.Navisworks.MELSALIX.DataManager
             if (status == null || selected.Count == 0) { MessageBox.Show("Seleccione un estado y una o varias filas.", "PrisaVia-X Data Manager"); return; }
             Run(() => { DataManagerStore.ApplyStatus(document, selected, status); Reload(); });
         }
-
-        private void ReportClick(object sender, RoutedEventArgs e) { DataManagerReport.Export(document); }
 
         private void CloseClick(object sender, RoutedEventArgs e) { Close(); }
     }
