@@ -140,7 +140,7 @@ namespace SelsaVel.Navisworks.MELSALIX.Tests
         {
             string log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CybeTor", "ReviewsDemo", "NavisworksCarga.log");
             if (File.Exists(log)) File.Delete(log);
-            Autodesk.Navisworks.Api.Application.Plugins.Add(new CommandHandlerPluginRecord("CybeTor.ReviewsTrial.Ribbon.SAL", "CybeTor Reviews", new[] { new RibbonLayoutRecord("ReviewsRibbon.xaml") }));
+            Autodesk.Navisworks.Api.Application.Plugins.Add(new CommandHandlerPluginRecord("CybeTor.ReviewsTrial.Ribbon.SAL", new[] { new RibbonLayoutRecord("ReviewsRibbon.xaml") }));
             Autodesk.Windows.ComponentManager.Ribbon = new Autodesk.Windows.RibbonControl();
             Autodesk.Windows.ComponentManager.Ribbon.Tabs.Add(new Autodesk.Windows.RibbonTab { Id = "CybeTor.ReviewsTrial.Ribbon.SAL.ID_SCReviewsDemoTab", Title = "CybeTor Reviews", IsVisible = true });
             var startup = new ReviewsDemoStartup();

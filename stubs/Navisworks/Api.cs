@@ -59,7 +59,7 @@ namespace Autodesk.Navisworks.Api
             if (min != null && max != null) item.OwnBox = new BoundingBox3D(Point(min), Point(max));
             foreach (XElement c in x.Elements("Category"))
             {
-                var cat = new PropertyCategory((string)c.Attribute("name") ?? "", (string)c.Attribute("name") ?? "");
+                var cat = new PropertyCategory((string)c.Attribute("name") ?? "");
                 foreach (XElement p in c.Elements("Property")) cat.Add(new DataProperty((string)p.Attribute("name") ?? "", (string)p.Attribute("name") ?? "", new VariantData((string)p.Attribute("value") ?? p.Value)));
                 item.Categories.Add(cat);
             }
@@ -76,8 +76,7 @@ namespace Autodesk.Navisworks.Api
 
     public class Model
     {
-        public Model(string fileName) { FileName = fileName; RootItem = new ModelItem(Path.GetFileName(fileName)); }
-        public string FileName { get; private set; }
+        internal Model(string fileName) { RootItem = new ModelItem(Path.GetFileName(fileName)); }
         public ModelItem RootItem { get; private set; }
     }
 
@@ -88,15 +87,15 @@ namespace Autodesk.Navisworks.Api
         /// <summary>The user-defined property tabs written through the COM bridge, in order.</summary>
         internal readonly List<PropertyCategory> UserTabs = new List<PropertyCategory>();
         internal BoundingBox3D OwnBox;
-        public ModelItem(string displayName) { DisplayName = displayName; }
+        internal ModelItem(string displayName) { DisplayName = displayName; }
         public string DisplayName { get; private set; }
         public Guid InstanceGuid { get; internal set; }
-        public ModelItem Parent { get; private set; }
+        internal ModelItem Parent { get; private set; }
         public IEnumerable<ModelItem> Children { get { return children; } }
         public IEnumerable<PropertyCategory> PropertyCategories { get { return Categories.Concat(UserTabs); } }
         /// <summary>Colour overrides as the document keeps them; null when none.</summary>
         public Color PermanentColor { get; internal set; }
-        public Color TemporaryColor { get; internal set; }
+        internal Color TemporaryColor { get; set; }
         internal void AddChild(ModelItem child) { child.Parent = this; children.Add(child); }
         public IEnumerable<ModelItem> AncestorsAndSelf { get { for (ModelItem i = this; i != null; i = i.Parent) yield return i; } }
         public IEnumerable<ModelItem> DescendantsAndSelf { get { yield return this; foreach (ModelItem c in children) foreach (ModelItem d in c.DescendantsAndSelf) yield return d; } }
@@ -110,7 +109,6 @@ namespace Autodesk.Navisworks.Api
         public int Count { get { return items.Count; } }
         public ModelItem this[int index] { get { return items[index]; } }
         public void Add(ModelItem item) { items.Add(item); }
-        public void AddRange(IEnumerable<ModelItem> range) { items.AddRange(range); }
         public void CopyFrom(IEnumerable<ModelItem> range) { var copy = range.ToList(); items.Clear(); items.AddRange(copy); }
         public void Clear() { items.Clear(); }
         public BoundingBox3D BoundingBox(bool ignoreHidden) { return BoundingBox3D.Union(items.Select(i => i.BoundingBox())); }
@@ -121,8 +119,7 @@ namespace Autodesk.Navisworks.Api
     public class PropertyCategory
     {
         readonly List<DataProperty> properties = new List<DataProperty>();
-        public PropertyCategory(string name, string displayName) { Name = name; DisplayName = displayName; }
-        public string Name { get; private set; }
+        internal PropertyCategory(string displayName) { DisplayName = displayName; }
         public string DisplayName { get; private set; }
         public IEnumerable<DataProperty> Properties { get { return properties; } }
         internal void Add(DataProperty p) { properties.Add(p); }
@@ -130,7 +127,7 @@ namespace Autodesk.Navisworks.Api
 
     public class DataProperty
     {
-        public DataProperty(string name, string displayName, VariantData value) { Name = name; DisplayName = displayName; Value = value; }
+        internal DataProperty(string name, string displayName, VariantData value) { Name = name; DisplayName = displayName; Value = value; }
         public string Name { get; private set; }
         public string DisplayName { get; private set; }
         public VariantData Value { get; private set; }
@@ -139,22 +136,22 @@ namespace Autodesk.Navisworks.Api
     public class VariantData
     {
         readonly string text;
-        public VariantData(string text) { this.text = text ?? ""; }
+        internal VariantData(string text) { this.text = text ?? ""; }
         public string ToDisplayString() { return text; }
     }
 
     public class Point3D
     {
-        public Point3D(double x, double y, double z) { X = x; Y = y; Z = z; }
+        internal Point3D(double x, double y, double z) { X = x; Y = y; Z = z; }
         public double X { get; private set; }
         public double Y { get; private set; }
-        public double Z { get; private set; }
+        internal double Z { get; private set; }
     }
 
     public class BoundingBox3D
     {
-        public BoundingBox3D(Point3D min, Point3D max) { Min = min; Max = max; }
-        public Point3D Min { get; private set; }
+        internal BoundingBox3D(Point3D min, Point3D max) { Min = min; Max = max; }
+        internal Point3D Min { get; private set; }
         public Point3D Max { get; private set; }
         public Point3D Center { get { return new Point3D((Min.X + Max.X) / 2, (Min.Y + Max.Y) / 2, (Min.Z + Max.Z) / 2); } }
         internal static BoundingBox3D Union(IEnumerable<BoundingBox3D> boxes)
@@ -178,11 +175,11 @@ namespace Autodesk.Navisworks.Api
     public class Viewpoint
     {
         public BoundingBox3D ZoomedBox { get; private set; }
-        public Viewpoint CreateCopy() { return new Viewpoint { ZoomedBox = ZoomedBox }; }
+        internal Viewpoint CreateCopy() { return new Viewpoint { ZoomedBox = ZoomedBox }; }
         public void ZoomBox(BoundingBox3D box) { ZoomedBox = box; }
     }
 
-    public enum ImageGenerationStyle { Scene, ScenePlusOverlay, Thumbnail }
+    public enum ImageGenerationStyle { Thumbnail }
 
     /// <summary>No renderer: GenerateImage returns a blank bitmap of the asked size.</summary>
     public class View
@@ -215,7 +212,7 @@ namespace Autodesk.Navisworks.Api
     public class SavedViewpoint : SavedItem
     {
         public SavedViewpoint(Viewpoint viewpoint) { Viewpoint = viewpoint.CreateCopy(); }
-        public Viewpoint Viewpoint { get; private set; }
+        internal Viewpoint Viewpoint { get; private set; }
         internal override SavedItem Copy() { return new SavedViewpoint(Viewpoint) { DisplayName = DisplayName }; }
     }
 }
@@ -237,7 +234,7 @@ namespace Autodesk.Navisworks.Api.DocumentParts
 
     public class DocumentCurrentSelection
     {
-        public DocumentCurrentSelection() { SelectedItems = new ModelItemCollection(); }
+        internal DocumentCurrentSelection() { SelectedItems = new ModelItemCollection(); }
         public ModelItemCollection SelectedItems { get; private set; }
         public event EventHandler<EventArgs> Changed;
         public void CopyFrom(IEnumerable<ModelItem> items) { SelectedItems.CopyFrom(items); Raise(); }
@@ -247,7 +244,7 @@ namespace Autodesk.Navisworks.Api.DocumentParts
 
     public class DocumentCurrentViewpoint
     {
-        public DocumentCurrentViewpoint() { Value = new Viewpoint(); }
+        internal DocumentCurrentViewpoint() { Value = new Viewpoint(); }
         public Viewpoint Value { get; private set; }
         public Viewpoint CreateCopy() { return Value.CreateCopy(); }
         public void CopyFrom(Viewpoint viewpoint) { Value = viewpoint.CreateCopy(); }

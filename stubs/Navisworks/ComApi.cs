@@ -62,7 +62,7 @@ namespace Autodesk.Navisworks.Api.Interop.ComApi
         public void SetUserDefined(int index, string userName, string internalName, InwOaPropertyVec properties)
         {
             if (index < 0 || index > item.UserTabs.Count) throw new ArgumentOutOfRangeException("index");
-            var tab = new PropertyCategory(internalName, userName);
+            var tab = new PropertyCategory(userName);
             foreach (InwOaProperty p in properties.Properties()) tab.Add(new DataProperty(p.name, p.UserName, new VariantData(Convert.ToString(p.value, System.Globalization.CultureInfo.InvariantCulture))));
             item.UserTabs.Insert(index, tab);
         }

@@ -14,7 +14,6 @@ namespace Autodesk.Navisworks.Api.Plugins
         public string Name { get; private set; }
         public string DeveloperId { get; private set; }
         public string DisplayName { get; set; }
-        public string ToolTip { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -22,7 +21,6 @@ namespace Autodesk.Navisworks.Api.Plugins
     {
         public CommandAttribute(string id) { Id = id; }
         public string Id { get; private set; }
-        public string DisplayName { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
@@ -43,17 +41,15 @@ namespace Autodesk.Navisworks.Api.Plugins
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class StringsAttribute : Attribute
     {
-        public StringsAttribute(string file) { File = file; }
-        public string File { get; private set; }
+        public StringsAttribute(string file) { }
     }
 
-    public enum AddInLocation { None, AddIn, Help, Export }
+    public enum AddInLocation { AddIn }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class AddInPluginAttribute : Attribute
     {
-        public AddInPluginAttribute(AddInLocation location) { Location = location; }
-        public AddInLocation Location { get; private set; }
+        public AddInPluginAttribute(AddInLocation location) { }
     }
 
     public abstract class Plugin { }
@@ -86,14 +82,13 @@ namespace Autodesk.Navisworks.Api.Plugins
     /// <summary>What the host knows of a loaded plug-in; its id is "Name.DeveloperId".</summary>
     public class PluginRecord
     {
-        public PluginRecord(string id, string displayName) { Id = id; DisplayName = displayName; }
-        public string Id { get; private set; }
-        public string DisplayName { get; private set; }
+        internal PluginRecord(string id) { Id = id; }
+        internal string Id { get; private set; }
     }
 
     public class CommandHandlerPluginRecord : PluginRecord
     {
-        public CommandHandlerPluginRecord(string id, string displayName, IEnumerable<RibbonLayoutRecord> layouts) : base(id, displayName) { RibbonLayoutRecords = layouts.ToList(); }
+        public CommandHandlerPluginRecord(string id, IEnumerable<RibbonLayoutRecord> layouts) : base(id) { RibbonLayoutRecords = layouts.ToList(); }
         public IList<RibbonLayoutRecord> RibbonLayoutRecords { get; private set; }
     }
 

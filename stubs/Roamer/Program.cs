@@ -90,7 +90,7 @@ static class Roamer
                 {
                     var handler = (CommandHandlerPlugin)Activator.CreateInstance(type);
                     var layout = type.GetCustomAttribute<RibbonLayoutAttribute>();
-                    Autodesk.Navisworks.Api.Application.Plugins.Add(new CommandHandlerPluginRecord(id, plugin.DisplayName, layout == null ? new RibbonLayoutRecord[0] : new[] { new RibbonLayoutRecord(layout.Xaml) }));
+                    Autodesk.Navisworks.Api.Application.Plugins.Add(new CommandHandlerPluginRecord(id, layout == null ? new RibbonLayoutRecord[0] : new[] { new RibbonLayoutRecord(layout.Xaml) }));
                     if (ComponentManager.Ribbon == null) ComponentManager.Ribbon = new RibbonControl();
                     foreach (var tab in type.GetCustomAttributes<RibbonTabAttribute>()) ComponentManager.Ribbon.Tabs.Add(new RibbonTab { Id = id + "." + tab.Id, Title = tab.DisplayName, IsVisible = true });
                     foreach (var command in type.GetCustomAttributes<CommandAttribute>()) { string name = command.Id; Button(name, () => handler.ExecuteCommand(name)); }
