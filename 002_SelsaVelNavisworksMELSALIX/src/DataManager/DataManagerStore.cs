@@ -182,9 +182,9 @@ namespace SelsaVel.Navisworks.MELSALIX.DataManager
 
         /// <summary>
         /// Imports a spreadsheet. Each row finds its element by "TAG / NAME" (or "NAME") against
-        /// the element's Tag or Name, ignoring case; the element takes a non-blank Disciplina and Descripción,
-        /// and every other header with a value becomes a custom column holding it. Returns the rows
-        /// that found an element and those that did not.
+        /// the element's Tag or Name, ignoring case; the element takes a non-blank Disciplina and
+        /// Descripción, and every other header with a value becomes a custom column holding it.
+        /// Returns the rows that found an element and those that did not.
         /// </summary>
         internal static int[] Import(Document doc, string file)
         {
