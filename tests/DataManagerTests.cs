@@ -82,10 +82,10 @@ namespace SelsaVel.Navisworks.MELSALIX.Tests
         public void TableReaderHeaderSeparatorQuotesAndMissingHeader()
         {
             var doc = Host.Open();
-            var rows = ExcelTableReader.Read(Write(doc, "a.csv", "sep=;\nInforme;;\nNAME;Disciplina;Nota\n\"Bomba; principal\";Mecánica;\"dice \"\"sí\"\"\"\n;;\n"));
+            var rows = ExcelTableReader.Read(Write(doc, "a.csv", "sep=;\nInforme;;\nNAME;Disciplina;Nota\n\"Bomba; principal\";Mecánica;\"dice \"\"sí\"\"\nhoy\"\n;;\n"));
             var row = rows.Single();
             Assert.Equal("Bomba; principal", row["NAME"]);
-            Assert.Equal("dice \"sí\"", row["Nota"]);
+            Assert.Equal("dice \"sí\"\nhoy", row["Nota"]);
             Assert.Throws<InvalidDataException>(() => ExcelTableReader.Read(Write(doc, "b.csv", "TAG,Descripción\nV-101,Separador\n")));
         }
 

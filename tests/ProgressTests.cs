@@ -80,6 +80,9 @@ namespace SelsaVel.Navisworks.MELSALIX.Tests
         {
             var first = Host.Open();
             Assign(first, Discipline.Instrumentos, 100, "Calibrado", "PT-103");
+            string file = Path.ChangeExtension(first.FileName, ".scnavis");
+            File.WriteAllText(file, File.ReadAllText(file).Replace("<Elementos>", "<Elementos><Elemento id='a' nombre='A' avance='diez' actualizado='ayer'/>"));
+            Assert.Equal(2, ProgressStore.Load(Discipline.Instrumentos, true).Count);
             var doc = Host.Open(first.FileName);
             Assert.Null(Host.Item(doc, "PT-103").PermanentColor);
             Host.Answer(() => ModuleActions.Refresh(Discipline.Instrumentos));

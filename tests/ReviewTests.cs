@@ -122,16 +122,16 @@ namespace SelsaVel.Navisworks.MELSALIX.Tests
         }
 
         [Fact]
-        public void SelectingAgainKeepsTheReviewTabAndTheProgressTabAfterIt()
+        public void SelectingAgainKeepsTheProgressTabAndAddsTheReviewTab()
         {
             var doc = Host.Open();
-            Create(doc, "Pintura", "V-101");
             var watcher = new SelectionWatcher();
             watcher.OnLoaded();
             try
             {
                 Host.Select(doc, "V-101");
                 Host.Answer(() => Assert.True(ProgressAssignment.Assign(Discipline.Equipos, 50, "")));
+                Create(doc, "Pintura", "V-101");
                 Host.Select(doc, "V-101");
             }
             finally { watcher.OnUnloading(); }

@@ -46,7 +46,7 @@ internal static class ReviewsDemoInstaller
             Font = new Font("Segoe UI", 10f);
             Panel head = new Panel { Dock = DockStyle.Top, Height = 112, BackColor = Color.FromArgb(3, 28, 36) };
             PictureBox logo = new PictureBox { Left = 24, Top = 18, Width = 76, Height = 76, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.Transparent };
-            using (Stream logoStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("CybeTor_Emblem.png")) if (logoStream != null) logo.Image = Image.FromStream(logoStream);
+            using (Stream logoStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("CybeTor_Emblem.png")) if (logoStream != null) using (Image loaded = Image.FromStream(logoStream)) logo.Image = new Bitmap(loaded);
             head.Controls.Add(logo);
             head.Controls.Add(new Label { Left = 116, Top = 23, Width = 450, Height = 38, Text = "CybeTor Reviews", ForeColor = Color.FromArgb(81, 201, 142), Font = new Font("Segoe UI", 22f, FontStyle.Bold) });
             head.Controls.Add(new Label { Left = 118, Top = 67, Width = 450, Height = 24, Text = "Instalador para Navisworks 2026", ForeColor = Color.White });

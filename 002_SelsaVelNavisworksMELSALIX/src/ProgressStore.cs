@@ -204,8 +204,8 @@ namespace SelsaVel.Navisworks.MELSALIX
                                 Type = (string)x.Attribute("tipo") ?? "",
                                 SourceFile = (string)x.Attribute("origen") ?? "",
                                 ModelPath = (string)x.Attribute("ruta") ?? "",
-                                Progress = (int?)x.Attribute("avance") ?? 0,
-                                Updated = (DateTime?)x.Attribute("actualizado") ?? DateTime.MinValue,
+                                Progress = Number(x.Attribute("avance")),
+                                Updated = Date(x.Attribute("actualizado")),
                                 User = (string)x.Attribute("usuario") ?? "",
                                 Notes = (string)x.Element("Notas") ?? ""
                             };
@@ -214,7 +214,7 @@ namespace SelsaVel.Navisworks.MELSALIX
                             // is stored under "".
                             if (props != null) foreach (XElement p in props.Elements("Propiedad")) rec.Technical[(string)p.Attribute("nombre") ?? ""] = p.Value ?? "";
                             XElement hist = x.Element("Historial");
-                            if (hist != null) foreach (XElement h in hist.Elements("Cambio")) rec.History.Add(new ProgressChange { Progress = (int?)h.Attribute("avance") ?? 0, Updated = (DateTime?)h.Attribute("fecha") ?? DateTime.MinValue, User = (string)h.Attribute("usuario") ?? "", Notes = h.Value ?? "" });
+                            if (hist != null) foreach (XElement h in hist.Elements("Cambio")) rec.History.Add(new ProgressChange { Progress = Number(h.Attribute("avance")), Updated = Date(h.Attribute("fecha")), User = (string)h.Attribute("usuario") ?? "", Notes = h.Value ?? "" });
                             // Elements without an id are dropped; for duplicate ids the last one
                             // wins.
                             if (rec.Id.Length > 0) result[rec.Id] = rec;
@@ -227,6 +227,20 @@ namespace SelsaVel.Navisworks.MELSALIX
             // refresh is requested.
             cache[key] = result;
             return result;
+        }
+
+        // A value that does not parse reads as a missing one, so one damaged attribute does not
+        // stop the load and the record is kept.
+        private static int Number(XAttribute a)
+        {
+            int value;
+            return a != null && int.TryParse(a.Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out value) ? value : 0;
+        }
+
+        private static DateTime Date(XAttribute a)
+        {
+            try { return (DateTime?)a ?? DateTime.MinValue; }
+            catch (FormatException) { return DateTime.MinValue; }
         }
 
         private static void MigrateLegacy(Discipline d, string target)
@@ -246,7 +260,7 @@ namespace SelsaVel.Navisworks.MELSALIX
                     if (id.Length == 0) continue;
                     // Ids that parse as GUIDs are normalised to the "D" form used by ModelData.Id.
                     Guid g; bool isGuid = Guid.TryParse(id, out g);
-                    var rec = new ProgressRecord { Id = id, Guid = isGuid ? g.ToString("D") : "", Name = (string)x.Attribute("nombre") ?? "", Tag = (string)x.Attribute("tag") ?? "", Progress = (int?)x.Attribute("avance") ?? 0, Updated = (DateTime?)x.Attribute("actualizado") ?? DateTime.MinValue, User = (string)x.Attribute("usuario") ?? "", Notes = (string)x.Element("Notas") ?? "" };
+                    var rec = new ProgressRecord { Id = id, Guid = isGuid ? g.ToString("D") : "", Name = (string)x.Attribute("nombre") ?? "", Tag = (string)x.Attribute("tag") ?? "", Progress = Number(x.Attribute("avance")), Updated = Date(x.Attribute("actualizado")), User = (string)x.Attribute("usuario") ?? "", Notes = (string)x.Element("Notas") ?? "" };
                     if (d == Discipline.Tuberias)
                     {
                         string bore = (string)x.Attribute("bore") ?? "";
@@ -255,7 +269,7 @@ namespace SelsaVel.Navisworks.MELSALIX
                         if (tbor.Length > 0) rec.Technical["TBOR"] = tbor;
                     }
                     XElement hist = x.Element("Historial");
-                    if (hist != null) foreach (XElement h in hist.Elements("Cambio")) rec.History.Add(new ProgressChange { Progress = (int?)h.Attribute("avance") ?? 0, Updated = (DateTime?)h.Attribute("fecha") ?? DateTime.MinValue, User = (string)h.Attribute("usuario") ?? "", Notes = h.Value ?? "" });
+                    if (hist != null) foreach (XElement h in hist.Elements("Cambio")) rec.History.Add(new ProgressChange { Progress = Number(h.Attribute("avance")), Updated = Date(h.Attribute("fecha")), User = (string)h.Attribute("usuario") ?? "", Notes = h.Value ?? "" });
                     // Records with no history get their current state as the single entry, so
                     // every migrated record has at least one change.
                     if (rec.History.Count == 0) rec.History.Add(new ProgressChange { Progress = rec.Progress, Updated = rec.Updated, User = rec.User, Notes = rec.Notes });

@@ -156,19 +156,19 @@ namespace SelsaVel.Navisworks.MELSALIX
             string category = ModuleInfo.Title(d);
             int removeIndex = 0;
             // Only user-defined tabs advance removeIndex, so it is a position among user-defined
-            // tabs, not among all attributes. Only the first tab whose name matches the module
-            // title is removed, and its index is passed to SetUserDefined below.
+            // tabs, counted from 1, not among all attributes. Only the first tab whose name
+            // matches the module title is removed; SetUserDefined below adds the new one.
             foreach (InwGUIAttribute attribute in node.GUIAttributes())
             {
                 InwGUIAttribute2 attr2 = attribute as InwGUIAttribute2;
                 if (attr2 != null && attr2.UserDefined)
                 {
+                    removeIndex++;
                     if (string.Equals(attr2.ClassUserName, category, StringComparison.OrdinalIgnoreCase))
                     {
                         node.RemoveUserDefined(removeIndex);
                         break;
                     }
-                    removeIndex++;
                 }
             }
 
@@ -191,8 +191,8 @@ namespace SelsaVel.Navisworks.MELSALIX
             // The internal name swaps spaces for underscores, so "Peso total" is stored as
             // Tech_Peso_total.
             foreach (KeyValuePair<string, string> t in r.Technical) Add(state, vec, t.Key, "Tech_" + t.Key.Replace(" ", "_"), t.Value);
-            // If no tab matched, removeIndex equals the number of user-defined tabs on the item.
-            node.SetUserDefined(removeIndex, category, "SelsaVel.MELSALIX." + d, vec);
+            // Index 0 adds a new user-defined tab, so the item's other tabs are kept.
+            node.SetUserDefined(0, category, "SelsaVel.MELSALIX." + d, vec);
         }
 
         private static void Add(InwOpState10 s, InwOaPropertyVec v, string display, string name, object value)
@@ -383,7 +383,7 @@ namespace SelsaVel.Navisworks.MELSALIX
             foreach (ProgressRecord r in map.Values.OrderBy(x => x.Name))
                 foreach (ProgressChange c in r.History.OrderByDescending(x => x.Updated))
                     g.Rows.Add(r.Name, r.Tag, c.Progress + " %", c.Updated.ToString("yyyy-MM-dd HH:mm"), c.User, c.Notes);
-            f.Controls.Add(g); f.ShowDialog();
+            f.Controls.Add(g); using (f) f.ShowDialog();
         }
 
         internal static void Export(Discipline d)

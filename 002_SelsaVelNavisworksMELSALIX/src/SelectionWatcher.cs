@@ -19,11 +19,12 @@ public sealed class SelectionWatcher : EventWatcherPlugin { Document document; b
  void SelectionChanged(object sender,EventArgs e){Restore();}
  /// <summary>
  /// The updating flag blocks re-entry while properties are written. An empty selection is a no-op.
- /// The loop runs over a copy, not the live selection.
+ /// The loop runs over a copy, not the live selection; an item that fails is skipped and the rest are
+ /// still written.
  /// </summary>
  void Restore(){ if(updating||document==null||document.CurrentSelection.SelectedItems.Count==0)return; try{updating=true; var selection=new ModelItemCollection(); selection.CopyFrom(document.CurrentSelection.SelectedItems);
- foreach(ModelItem item in selection){ foreach(Discipline disc in Enum.GetValues(typeof(Discipline))){ var records=ProgressStore.Load(disc,false);
+ foreach(ModelItem item in selection){ try{ foreach(Discipline disc in Enum.GetValues(typeof(Discipline))){ var records=ProgressStore.Load(disc,false);
  // Walks from the item up through its ancestors and stops at the first one with a record, so the
  // nearest match wins. The data is written onto the selected item itself.
  foreach(ModelItem candidate in item.AncestorsAndSelf){var id=ModelData.Id(candidate); ProgressRecord record; if(records.TryGetValue(id,out record)){PropertiesWriter.Write(item,disc,record);break;}}}
- Reviews.ReviewPropertyWriter.WriteForSelection(item);}}catch{} finally{updating=false;}}}}
+ Reviews.ReviewPropertyWriter.WriteForSelection(item);}catch{}}} finally{updating=false;}}}}

@@ -1,6 +1,6 @@
 // Stand-in for the Navisworks 2026 COM bridge (Autodesk.Navisworks.Api.ComApi and .Interop.ComApi),
 // not the real product. The property node keeps each item's user-defined tabs, which the item then
-// shows among its PropertyCategories. Tab indexes count user-defined tabs only.
+// shows among its PropertyCategories. Tab indexes count user-defined tabs only, from 1.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -57,14 +57,14 @@ namespace Autodesk.Navisworks.Api.Interop.ComApi
         {
             return item.Categories.Select(c => new InwGUIAttribute2(c.DisplayName, false)).Concat(item.UserTabs.Select(c => new InwGUIAttribute2(c.DisplayName, true))).ToList();
         }
-        public void RemoveUserDefined(int index) { item.UserTabs.RemoveAt(index); }
-        /// <summary>Puts the tab at index among the user-defined tabs; index runs up to their count.</summary>
+        public void RemoveUserDefined(int index) { item.UserTabs.RemoveAt(index - 1); }
+        /// <summary>Index 0 adds a new user-defined tab; index n from 1 replaces the n-th.</summary>
         public void SetUserDefined(int index, string userName, string internalName, InwOaPropertyVec properties)
         {
             if (index < 0 || index > item.UserTabs.Count) throw new ArgumentOutOfRangeException("index");
             var tab = new PropertyCategory(userName);
             foreach (InwOaProperty p in properties.Properties()) tab.Add(new DataProperty(p.name, p.UserName, new VariantData(Convert.ToString(p.value, System.Globalization.CultureInfo.InvariantCulture))));
-            item.UserTabs.Insert(index, tab);
+            if (index == 0) item.UserTabs.Add(tab); else item.UserTabs[index - 1] = tab;
         }
     }
 

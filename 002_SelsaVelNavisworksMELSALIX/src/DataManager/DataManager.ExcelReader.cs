@@ -90,7 +90,9 @@ namespace SelsaVel.Navisworks.MELSALIX.DataManager
             }
             else if(lines.Length>0&&lines[0].Count(x=>x==';')>lines[0].Count(x=>x==','))delimiter=';';
             List<List<string>> matrix=new List<List<string>>();
-            for(int i=start;i<lines.Length;i++)matrix.Add(ParseLine(lines[i],delimiter));
+            // A record whose quotes are left open goes on over the next lines, so a quoted cell
+            // keeps its line breaks.
+            for(int i=start;i<lines.Length;i++){string record=lines[i];while(record.Count(x=>x=='"')%2==1&&i+1<lines.Length)record+="\n"+lines[++i];matrix.Add(ParseLine(record,delimiter));}
             return ToRows(matrix);
         }
         private static List<string> ParseLine(string line,char delimiter)

@@ -70,12 +70,12 @@ namespace SelsaVel.Navisworks.MELSALIX.DataManager
             foreach(string d in rows.Select(r=>r["Discipline"]).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(x=>x))html.Append("<option>").Append(E(d)).Append("</option>");
             html.Append("</select><button onclick='window.print()'>Imprimir / PDF</button></div><div class='table'><table id='data'><thead><tr>");
             foreach(var c in cols)html.Append("<th>").Append(E(c.Key)).Append("</th>");html.Append("</tr></thead><tbody>");
-            // data-d holds the discipline text so the script can compare it exactly with the
-            // selected option. A column absent from the row renders empty.
+            // data-d holds the discipline text so the script can compare it, ignoring case, with
+            // the selected option. A column absent from the row renders empty.
             foreach(var r in rows){html.Append("<tr data-d='").Append(E(r["Discipline"])).Append("'>");foreach(var c in cols)html.Append("<td>").Append(E(r.ContainsKey(c.Value)?r[c.Value]:"")).Append("</td>");html.Append("</tr>");}
             // A row stays visible only if it passes both the lowercase text search and the
             // discipline filter.
-            html.Append("</tbody></table></div></section></main><footer>PrisaVia-X · Ingeniería Digital Industrial · Daniel Ruiz Moreno · Documento confidencial</footer><script>function filterRows(){let q=document.getElementById('q').value.toLowerCase(),d=document.getElementById('discipline').value;document.querySelectorAll('#data tbody tr').forEach(r=>r.style.display=(!q||r.innerText.toLowerCase().includes(q))&&(!d||r.dataset.d===d)?'':'none')}</script></body></html>");
+            html.Append("</tbody></table></div></section></main><footer>PrisaVia-X · Ingeniería Digital Industrial · Daniel Ruiz Moreno · Documento confidencial</footer><script>function filterRows(){let q=document.getElementById('q').value.toLowerCase(),d=document.getElementById('discipline').value;document.querySelectorAll('#data tbody tr').forEach(r=>r.style.display=(!q||r.innerText.toLowerCase().includes(q))&&(!d||r.dataset.d.toLowerCase()===d.toLowerCase())?'':'none')}</script></body></html>");
             // UTF-8 with a byte order mark, for viewers that ignore the meta charset.
             File.WriteAllText(file,html.ToString(),new UTF8Encoding(true));
         }

@@ -29,10 +29,12 @@ namespace SelsaVel.Navisworks.MELSALIX.DataManager
                 // The path is passed as a NUL-terminated UTF-8 buffer, which the finally block
                 // frees whether or not the open succeeds.
                 int result = sqlite3_open_v2(path, out database, Open, IntPtr.Zero);
-                if (result != 0) throw new InvalidOperationException("No se pudo abrir SQLite: " + Error());
+                // SQLite hands back a handle even when the open fails, so it is closed here.
+                if (result != 0) { string message = Error(); Dispose(); throw new InvalidOperationException("No se pudo abrir SQLite: " + message); }
             }
             finally { Marshal.FreeHGlobal(path); }
-            Execute("PRAGMA journal_mode=WAL; PRAGMA synchronous=NORMAL; PRAGMA foreign_keys=ON;");
+            try { Execute("PRAGMA journal_mode=WAL; PRAGMA synchronous=NORMAL; PRAGMA foreign_keys=ON;"); }
+            catch { Dispose(); throw; }
         }
 
         /// <summary>

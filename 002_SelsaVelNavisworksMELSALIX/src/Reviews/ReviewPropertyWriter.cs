@@ -11,9 +11,9 @@ namespace SelsaVel.Navisworks.MELSALIX.Reviews
    // Newest first, so list[0] is the latest review. With no reviews, nothing is written.
    var list=all.Where(r=>r.Elements.Any(e=>ids.Contains(e.Id))).OrderByDescending(r=>r.Created).ToList();if(list.Count==0)return false;
    var state=ComApiBridge.State;var node=(InwGUIPropertyNode2)state.GetGUIPropertyNode(ComApiBridge.ToInwOaPath(selected),true);
-   // An existing tab with this class name is removed, and its position is kept for the rewrite.
-   // Only user-defined tabs advance the index, as the Remove/SetUserDefined index counts them.
-   int index=0;foreach(InwGUIAttribute attribute in node.GUIAttributes()){var a=attribute as InwGUIAttribute2;if(a!=null&&a.UserDefined){if(string.Equals(a.ClassUserName,"INteghra-X Reviews",StringComparison.OrdinalIgnoreCase)){node.RemoveUserDefined(index);break;}index++;}}
+   // An existing tab with this class name is removed, and the rewrite adds it as a new tab.
+   // Only user-defined tabs advance the index, from 1, as the RemoveUserDefined index counts them.
+   int index=0;foreach(InwGUIAttribute attribute in node.GUIAttributes()){var a=attribute as InwGUIAttribute2;if(a!=null&&a.UserDefined){index++;if(string.Equals(a.ClassUserName,"INteghra-X Reviews",StringComparison.OrdinalIgnoreCase)){node.RemoveUserDefined(index);break;}}}
    var r=list[0];var vec=(InwOaPropertyVec)state.ObjectFactory(nwEObjectType.eObjectType_nwOaPropertyVec,null,null);
    // Open counts every review that is neither "Cerrada" nor "Cancelada".
    Add(state,vec,"Cantidad de revisiones","Count",list.Count);Add(state,vec,"Revisiones abiertas","Open",list.Count(x=>x.State!="Cerrada"&&x.State!="Cancelada"));
@@ -24,7 +24,7 @@ namespace SelsaVel.Navisworks.MELSALIX.Reviews
    // history.
    Add(state,vec,"Último comentario","Comment",r.History.Count==0?r.Description:r.History.OrderByDescending(h=>h.Date).First().Comment);
    Add(state,vec,"Saved Viewpoint","View",r.SavedViewpointName);
-   node.SetUserDefined(index,"INteghra-X Reviews","SelsaVel.MELSALIX.Reviews",vec);return true;
+   node.SetUserDefined(0,"INteghra-X Reviews","SelsaVel.MELSALIX.Reviews",vec);return true;
   }
   /// <summary>
   /// A null value is stored as an empty string.
