@@ -92,10 +92,10 @@ namespace SelsaVel.Navisworks.MELSALIX
                 // Characters not allowed in file names become '_', e.g. title "A/B" gives "A_B".
                 string safe = new string(name.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c).ToArray());
                 // Adding the document hash keeps apart unsaved documents that share a title.
-                string doc_id = doc == null ? "0" : doc.GetHashCode().ToString("X8");
+                string documentId = doc == null ? "0" : doc.GetHashCode().ToString("X8");
                 string temporal = Path.Combine(DataFolder, "Proyectos_temporales");
                 Directory.CreateDirectory(temporal);
-                return Path.Combine(temporal, safe + "_" + doc_id + ".scnavis");
+                return Path.Combine(temporal, safe + "_" + documentId + ".scnavis");
             }
         }
 

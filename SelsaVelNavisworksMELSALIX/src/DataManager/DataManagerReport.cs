@@ -90,7 +90,7 @@ namespace SelsaVel.Navisworks.MELSALIX.DataManager
         /// from the title (invalid file-name characters turned into '_') plus the hash code as 8
         /// hex digits.
         /// </summary>
-        internal static string DatabasePath(Document doc){if(!string.IsNullOrWhiteSpace(doc.FileName))return Path.ChangeExtension(Path.GetFullPath(doc.FileName),".melsalix.db");string scb=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),"SelsaVel","Navisworks","SCDataManager","Temporales");Directory.CreateDirectory(scb);return Path.Combine(scb,(string.IsNullOrWhiteSpace(doc.Title)?"SinGuardar":new string(doc.Title.Select(ch=>Path.GetInvalidFileNameChars().Contains(ch)?'_':ch).ToArray()))+"_"+doc.GetHashCode().ToString("X8")+".melsalix.db");}
+        internal static string DatabasePath(Document doc){if(!string.IsNullOrWhiteSpace(doc.FileName))return Path.ChangeExtension(Path.GetFullPath(doc.FileName),".melsalix.db");string folder=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),"SelsaVel","Navisworks","SCDataManager","Temporales");Directory.CreateDirectory(folder);return Path.Combine(folder,(string.IsNullOrWhiteSpace(doc.Title)?"SinGuardar":new string(doc.Title.Select(ch=>Path.GetInvalidFileNameChars().Contains(ch)?'_':ch).ToArray()))+"_"+doc.GetHashCode().ToString("X8")+".melsalix.db");}
         /// <summary>
         /// Saved documents are keyed by a 32-bit FNV-1a hash of the uppercased full path. Unsaved
         /// documents use the title plus the hash code. unchecked lets the multiply wrap. The id is

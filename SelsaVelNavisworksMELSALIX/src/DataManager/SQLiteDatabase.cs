@@ -14,7 +14,7 @@ namespace SelsaVel.Navisworks.MELSALIX.DataManager
         /// SQLite open flags READWRITE | CREATE: the file is opened for writing and created if it
         /// does not exist.
         /// </summary>
-        private const int Open = 0x00000002 | 0x00000004;
+        private const int OpenReadWriteCreate = 0x00000002 | 0x00000004;
         private nint database;
         internal string FilePath { get; private set; }
         internal SQLiteDatabase(string file)
@@ -28,7 +28,7 @@ namespace SelsaVel.Navisworks.MELSALIX.DataManager
             {
                 // The path is passed as a NUL-terminated UTF-8 buffer, which the finally block
                 // frees whether or not the open succeeds.
-                int result = sqlite3_open_v2(path, out database, Open, IntPtr.Zero);
+                int result = sqlite3_open_v2(path, out database, OpenReadWriteCreate, IntPtr.Zero);
                 // SQLite hands back a handle even when the open fails, so it is closed here.
                 if (result != 0) { string message = Error(); Dispose(); throw new InvalidOperationException("No se pudo abrir SQLite: " + message); }
             }

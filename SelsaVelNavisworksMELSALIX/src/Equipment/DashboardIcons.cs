@@ -28,7 +28,7 @@ namespace SelsaVel.Navisworks.MELSALIX.Equipment
                 return cachedSource;
 
             // Any discipline not listed, Equipos included, uses the equipment file.
-            var discreteFile = discipline switch
+            var fileName = discipline switch
             {
                 Discipline.Tuberias => "IconoTuberias_32.png",
                 Discipline.Instrumentos => "IconoInstrumentos_32.png",
@@ -39,7 +39,7 @@ namespace SelsaVel.Navisworks.MELSALIX.Equipment
             try
             {
                 var root = Path.GetDirectoryName(typeof(DashboardIcons).Assembly.Location);
-                var path = Path.Combine(root, discreteFile);
+                var path = Path.Combine(root, fileName);
                 if (!File.Exists(path)) return null;
 
                 var image = new BitmapImage();

@@ -27,7 +27,7 @@ namespace SelsaVel.Navisworks.MELSALIX.Equipment
   internal EquipmentCommentDialog(Discipline discipline,int percentage,ModelItemCollection initialSelection){Title="Registrar avance";Width=640;Height=560;ShowActivated=true;Topmost=true;WindowStartupLocation=WindowStartupLocation.Manual;var area=SystemParameters.WorkArea;Left=area.Right-Width-18;Top=area.Top+110;
    // One colour drives both the WPF accent brush and the temporary Navisworks tint, so the dialog
    // matches the model.
-   document=Autodesk.Navisworks.Api.Application.ActiveDocument;var colors=ProgressStore.LoadColors(discipline)[percentage];accentBrush=new SolidColorBrush(System.Windows.Media.Color.FromRgb(colors.R,colors.G,colors.B));previewColor=new Autodesk.Navisworks.Api.Color(colors.R/255.0,colors.G/255.0,colors.B/255.0);
+   document=Autodesk.Navisworks.Api.Application.ActiveDocument;var color=ProgressStore.LoadColors(discipline)[percentage];accentBrush=new SolidColorBrush(System.Windows.Media.Color.FromRgb(color.R,color.G,color.B));previewColor=new Autodesk.Navisworks.Api.Color(color.R/255.0,color.G/255.0,color.B/255.0);
    // The first occurrence of each id wins, and duplicates in the initial selection are dropped.
    if(initialSelection!=null)foreach(var item in initialSelection){var id=ModelData.Id(item);if(ids.Add(id))accumulated.Add(item);}
    // Seven rows: title, instruction, list header, list (fixed 190), list buttons, comment (fixed
