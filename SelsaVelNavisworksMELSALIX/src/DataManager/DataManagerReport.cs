@@ -47,11 +47,10 @@ namespace SelsaVel.Navisworks.MELSALIX.DataManager
         internal static readonly KeyValuePair<string,string>[] BaseColumns={new KeyValuePair<string,string>("Disciplina","Discipline"),new KeyValuePair<string,string>("TAG","Tag"),new KeyValuePair<string,string>("NAME","Name"),new KeyValuePair<string,string>("Descripción","Description"),new KeyValuePair<string,string>("Tipo","Type"),new KeyValuePair<string,string>("Área","Area"),new KeyValuePair<string,string>("Sistema","SystemName"),new KeyValuePair<string,string>("Material","Material"),new KeyValuePair<string,string>("Archivo origen","SourceFile")};
         internal static void Create(string file,string title,List<Dictionary<string,string>> rows,List<string> custom,HashSet<string> hidden)
         {
-            List<KeyValuePair<string,string>> cols=BaseColumns.ToList();
             // Hidden names are compared with the Spanish display labels, not the field names, and
             // only base columns are filtered. Custom columns are appended after them in
             // DisplayOrder.
-            cols=cols.Where(x=>!hidden.Contains(x.Key)).ToList();foreach(string c in custom)cols.Add(new KeyValuePair<string,string>(c,c));
+            List<KeyValuePair<string,string>> cols=BaseColumns.Where(x=>!hidden.Contains(x.Key)).ToList();foreach(string c in custom)cols.Add(new KeyValuePair<string,string>(c,c));
             int complete=rows.Count(r=>!string.IsNullOrWhiteSpace(r["Name"])&&!string.IsNullOrWhiteSpace(r["Discipline"]));
             int withTag=rows.Count(r=>!string.IsNullOrWhiteSpace(r["Tag"]));
             int source=rows.Select(r=>r["SourceFile"]).Where(x=>!string.IsNullOrWhiteSpace(x)).Distinct(StringComparer.OrdinalIgnoreCase).Count();

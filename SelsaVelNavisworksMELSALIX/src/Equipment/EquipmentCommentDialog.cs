@@ -89,6 +89,6 @@ namespace SelsaVel.Navisworks.MELSALIX.Equipment
   /// The primary button takes the accent colour. Callers override the 110 default width where the
   /// text is longer.
   /// </summary>
-  private Button Button(string text,bool primary){var button=new Button{Content=text,Width=110,Height=36,Background=primary?accentBrush:(Brush)FindResource("SCBrush.SurfaceRaised"),Foreground=(Brush)FindResource("SCBrush.Text"),BorderBrush=primary?accentBrush:(Brush)FindResource("SCBrush.Border")};return button;}
+  private Button Button(string text,bool primary){return new Button{Content=text,Width=110,Height=36,Background=primary?accentBrush:(Brush)FindResource("SCBrush.SurfaceRaised"),Foreground=(Brush)FindResource("SCBrush.Text"),BorderBrush=primary?accentBrush:(Brush)FindResource("SCBrush.Border")};}
  }
 }

@@ -101,7 +101,7 @@ namespace SelsaVel.Navisworks.MELSALIX.Equipment {
             LastUpdated = latest == null || latest.Updated == DateTime.MinValue ? "Sin registros" : latest.Updated.ToString("dd/MM/yyyy  HH:mm");
             LastUser = latest == null || String.IsNullOrWhiteSpace(latest.User) ? "Sin registros" : latest.User;
             // A record is counted under a status only when its Progress equals that level exactly.
-            foreach (var status in Statuses) { var current = status; current.Count = all.Count(x => x.Progress == current.Percentage); }
+            foreach (var status in Statuses) status.Count = all.Count(x => x.Progress == status.Percentage);
             var doc = Autodesk.Navisworks.Api.Application.ActiveDocument;
             // Falls back to 0 when no document is open.
             var count = doc == null ? 0 : doc.CurrentSelection.SelectedItems.Count;

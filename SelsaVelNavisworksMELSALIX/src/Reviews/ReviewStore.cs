@@ -334,6 +334,6 @@ namespace SelsaVel.Navisworks.MELSALIX.Reviews
         /// <summary>
         /// Blank means no date. Non-blank text that fails to parse gives MinValue, not null.
         /// </summary>
-        private static DateTime? NullableDate(string s) { return string.IsNullOrWhiteSpace(s) ? (DateTime?)null : Date(s); }
+        private static DateTime? NullableDate(string s) { return string.IsNullOrWhiteSpace(s) ? null : Date(s); }
     }
 }
