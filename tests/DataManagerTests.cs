@@ -10,7 +10,7 @@ using Xunit;
 
 namespace SelsaVel.Navisworks.MELSALIX.Tests
 {
-    /// <summary>The Data Manager's jobs through DataManagerStore, as its window calls them.</summary>
+    /// <summary>The Data Manager through DataManagerStore, as its window calls it.</summary>
     public class DataManagerTests
     {
         static Document Project()

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace SelsaVel.Navisworks.MELSALIX.Tests
 {
-    /// <summary>The review jobs through the services their windows call.</summary>
+    /// <summary>The reviews through the services their windows call.</summary>
     public class ReviewTests
     {
         static ReviewRecord Create(Document doc, string title, params string[] selected)
@@ -42,7 +42,7 @@ namespace SelsaVel.Navisworks.MELSALIX.Tests
             Assert.Equal(new[] { "V-101", "P-102" }, first.Elements.Select(e => e.Tag).ToArray());
             Assert.Equal(Path.Combine(Path.GetDirectoryName(doc.FileName), "SC_Revisiones", "Capturas"), Path.GetDirectoryName(first.CapturePath));
             Assert.True(File.Exists(first.CapturePath));
-            var root = doc.SavedViewpoints.ToSavedItemCollection().OfType<FolderItem>().Single(f => f.DisplayName == "SC REVISIONES");
+            var root = doc.SavedViewpoints.ToSavedItemCollection().OfType<FolderItem>().Single(f => f.DisplayName == SavedViewpointService.RootName);
             var open = root.Children.OfType<FolderItem>().Single(f => f.DisplayName == "Abiertas");
             Assert.Equal(new[] { "REV-0001 | Alta | Choque con soporte | V-101", "REV-0002 | Alta | Falta válvula" }, open.Children.Select(v => v.DisplayName).ToArray());
             var entry = ReviewStore.Load().Single(r => r.Number == "REV-0001").History.Single();
